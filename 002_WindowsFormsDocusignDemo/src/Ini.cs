@@ -45,10 +45,13 @@ public class Ini
             }
             else if (line.StartsWith("[") && line.EndsWith("]"))
             {
-                section = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
-                // A header that appears twice replaces the earlier section, so all keys from the
-                // first occurrence are lost.
-                ini[line.Substring(1, line.Length - 2)] = section;
+                // A header that appears twice goes on adding to the section it names.
+                string name = line.Substring(1, line.Length - 2);
+                if (!ini.TryGetValue(name, out section))
+                {
+                    section = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+                    ini[name] = section;
+                }
             }
 
             else
@@ -127,9 +130,7 @@ public class Ini
         Dictionary<string, string> sec;
         if (!ini.ContainsKey(section))
         {
-            // A section created here compares keys with case, unlike sections loaded from the
-            // file.
-            sec = new Dictionary<string, string>();
+            sec = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
             ini.Add(section, sec);
         }
         else sec = ini[section];

@@ -69,9 +69,7 @@ namespace WindowsFormsDocusignDemo
                 txtMemo.SelectionColor = System.Drawing.Color.Red;
                 txtMemo.AppendText("Failure while connecting to DocuSign" + Environment.NewLine);
                 txtMemo.Update();
-                // This assignment replaces the whole progress text instead of appending, so only
-                // this line reaches the error log.
-                text = "Failure while connecting to DocuSign" + Environment.NewLine;
+                text = text + "Failure while connecting to DocuSign" + Environment.NewLine;
                 return x1;
             }
 
@@ -183,9 +181,7 @@ namespace WindowsFormsDocusignDemo
 
             txtMemo.AppendText("Uploading Document(documents name read from ini)" + Environment.NewLine);
             txtMemo.SelectionColor = System.Drawing.Color.Green;
-            // This assignment replaces the earlier progress text, so the logs start again from
-            // here.
-            text = "Uploading Document(documents name read from ini)" + Environment.NewLine;
+            text = text + "Uploading Document(documents name read from ini)" + Environment.NewLine;
 
             // This API object gets no configuration from the login, so the account id returned by
             // loginApi is the only login result it uses.

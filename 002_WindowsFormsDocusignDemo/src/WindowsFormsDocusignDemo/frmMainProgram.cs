@@ -62,9 +62,7 @@ namespace WindowsFormsDocusignDemo
             // Only an empty result counts as success; any text returned means a failure.
             if (result == "")
             {
-                // A success writes under the "log" key, but a failure reads "logpath", so the two
-                // outcomes can end up in different folders.
-                string logPath = Inifile.GetValue("log", "DocuSignIni");
+                string logPath = Inifile.GetValue("logpath", "DocuSignIni");
                 if (!Directory.Exists(logPath))
                 {
                     Directory.CreateDirectory(logPath);
