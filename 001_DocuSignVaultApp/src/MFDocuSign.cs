@@ -555,11 +555,11 @@ namespace DocuSignVaultApp
                             {
                                 DateTime latestChange = (DateTime)objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, VaultApp.CurrentConfiguration().MF_PD_DocuSign_LatestChange.ID).TypedValue.Value;
                                 DateTime timeStamp = DateTime.Parse(statusTimestamp, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
-                                // Milliseconds are cut so the comparison works at second precision
-                                // against the stored latest change. For example, 12:29:10.674
-                                // becomes 12:29:10, which does not count as newer than a stored
-                                // 12:29:10.
-                                timeStamp = timeStamp.AddMilliseconds(-timeStamp.Millisecond);
+                                // The fraction of a second is cut so the comparison works at second
+                                // precision against the stored latest change. For example,
+                                // 12:29:10.6745817 becomes 12:29:10, which does not count as newer
+                                // than a stored 12:29:10.
+                                timeStamp = timeStamp.AddTicks(-(timeStamp.Ticks % TimeSpan.TicksPerSecond));
                                 if (timeStamp <= latestChange)
                                 {
                                     newInfoFlag = false;
@@ -712,7 +712,7 @@ namespace DocuSignVaultApp
                         DateTime childStatusChange = DateTime.Parse(child.SignedDateTime).ToUniversalTime();
 
                         // This whole part is for checking milliseconds so that e.g. 2020-11-05T12:29:10.6745817Z < 2020-11-05T12:29:10.167Z is true
-                        if (childStatusChange.AddMilliseconds(-childStatusChange.Millisecond) > latestStatusChange)
+                        if (childStatusChange.AddTicks(-(childStatusChange.Ticks % TimeSpan.TicksPerSecond)) > latestStatusChange)
                             // Newer status exists, we need to return this document
                             return true;
                     }
