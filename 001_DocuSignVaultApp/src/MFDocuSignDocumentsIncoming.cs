@@ -18,12 +18,9 @@ namespace DocuSignVaultApp
         /// </summary>
         public List<KeyValuePair<string, Stream>> Documents { get; } = new List<KeyValuePair<string, Stream>>();
 
-        public VaultApplication VaultApp { get; private set; }
-
         public MFDocuSignDocumentsIncoming(EnvelopesApi api, Envelope envelope, string accountId, VaultApplication vaultApp)
         {
             Envelope = envelope;
-            VaultApp = vaultApp;
             try
             {
                 foreach (EnvelopeDocument document in api.ListDocuments(accountId, envelope.EnvelopeId).EnvelopeDocuments)

@@ -30,11 +30,11 @@ namespace MFilesAPI
             Value = value;
         }
 
-        public string DisplayValue => Value is IEnumerable<int> ids && !(Value is string) ? string.Join("; ", ids) : Convert.ToString(Value);
+        public string DisplayValue => Convert.ToString(Value);
 
         public bool IsNULL() => Value == null;
 
-        public int GetLookupID() => Value is IEnumerable<int> ids ? ids.First() : Convert.ToInt32(Value);
+        public int GetLookupID() => Convert.ToInt32(Value);
 
         public List<Lookup> GetValueAsLookups() => (Value is IEnumerable<int> ids ? ids : new[] { GetLookupID() }).Select(id => new Lookup { Item = id }).ToList();
     }

@@ -53,7 +53,5 @@ namespace MFiles.VAF.Configuration
         public int ID { get; set; }
 
         public static implicit operator int(MFIdentifier identifier) => identifier.ID;
-
-        public static implicit operator MFIdentifier(int id) => new MFIdentifier { ID = id };
     }
 }
