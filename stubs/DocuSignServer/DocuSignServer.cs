@@ -112,6 +112,11 @@ namespace DocuSignServer
                     status = e.Status;
                     answer = new JObject { ["errorCode"] = e.Code, ["message"] = e.Message };
                 }
+                catch (Exception e)
+                {
+                    status = 400;
+                    answer = new JObject { ["errorCode"] = "INVALID_REQUEST_BODY", ["message"] = e.Message };
+                }
             }
             byte[] bytes = answer as byte[] ?? Encoding.UTF8.GetBytes(((JToken)answer).ToString(Formatting.None));
             context.Response.StatusCode = status;
