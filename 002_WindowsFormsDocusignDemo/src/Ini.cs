@@ -58,7 +58,7 @@ public class Ini
             {
                 idx = line.IndexOf("=");
                 if (idx == -1) section[line] = "";
-                else section[line.Substring(0, idx)] = line.Substring(idx + 1);
+                else section[line.Substring(0, idx).Trim()] = line.Substring(idx + 1).Trim();
             }
         }
     }

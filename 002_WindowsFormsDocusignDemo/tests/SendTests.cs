@@ -20,7 +20,7 @@ namespace WindowsFormsDocusignDemo.Tests
             Directory.Delete(folder, true);
         }
 
-        private string Run(string password)
+        private string Run(string password, string document = "Contract.txt")
         {
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "Contract.txt"), "The contract.");
@@ -28,7 +28,7 @@ namespace WindowsFormsDocusignDemo.Tests
                 "[MyCredential]", "UserName=sender@example.com", "Password=" + password, $"ApiClient={server.BaseUrl}/restapi", "TemplateId=template-1",
                 "[DocuSignIni]", "IntegratorKey=demo-integrator-key", "Template_role=Signer", "Receipent_Name=Alice", "Receipent_Email=alice@example.com",
                 "Template_role3=Witness", "Receipent_Name3=Walter", "Receipent_Email3=walter@example.com",
-                "FilePath=" + Path.Combine(folder, "Contract.txt"), "Filename=Contract.txt", "logpath=" + Path.Combine(folder, "logs")));
+                "FilePath=" + Path.Combine(folder, document), "Filename=Contract.txt", "logpath=" + Path.Combine(folder, "logs")));
             using (frmMainProgram form = new frmMainProgram())
             {
                 form.docusign();
@@ -58,6 +58,17 @@ namespace WindowsFormsDocusignDemo.Tests
             Assert.Empty(server.Envelopes);
             Assert.StartsWith("Error=Yes", output);
             Assert.Contains("Reading Ini File" + Environment.NewLine + "Making connection to DocuSign" + Environment.NewLine + "Failure while connecting to DocuSign", output);
+            Assert.Single(Directory.GetFiles(Path.Combine(folder, "logs"), "DocusignlogResult_Error_*.txt"));
+        }
+
+        [Fact]
+        public void AMissingDocumentWritesTheErrorLog()
+        {
+            string output = Run("sender-password", "Missing.txt");
+
+            Assert.Empty(server.Envelopes);
+            Assert.StartsWith("Error=Yes", output);
+            Assert.Contains("Reading Document Failed:" + Path.Combine(folder, "Missing.txt"), output);
             Assert.Single(Directory.GetFiles(Path.Combine(folder, "logs"), "DocusignlogResult_Error_*.txt"));
         }
     }

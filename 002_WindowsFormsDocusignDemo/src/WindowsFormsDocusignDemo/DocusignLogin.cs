@@ -137,7 +137,20 @@ namespace WindowsFormsDocusignDemo
             String templateId = Inifile.GetValue("TemplateId", "MyCredential");
             envDef.TemplateId = templateId;
             //upload document
-            byte[] fileBytes = File.ReadAllBytes(filePath);
+            byte[] fileBytes;
+            String x2 = "Reading Document Failed:" + filePath;
+            try
+            {
+                fileBytes = File.ReadAllBytes(filePath);
+            }
+            catch (Exception)
+            {
+                txtMemo.SelectionColor = System.Drawing.Color.Red;
+                txtMemo.AppendText(x2 + Environment.NewLine);
+                txtMemo.Update();
+                text = text + x2 + Environment.NewLine;
+                return x2;
+            }
             var doc1 = new DocuSign.eSign.Model.Document();
             string base64Doc = Convert.ToBase64String(fileBytes);
             doc1.DocumentBase64 = base64Doc;
@@ -183,8 +196,8 @@ namespace WindowsFormsDocusignDemo
             txtMemo.SelectionColor = System.Drawing.Color.Green;
             text = text + "Uploading Document(documents name read from ini)" + Environment.NewLine;
 
-            // This API object gets no configuration from the login, so the account id returned by
-            // loginApi is the only login result it uses.
+            // This API object takes Configuration.Default, which the last ApiClient made in loginApi
+            // set: the account's base URL and the login header.
             var EEnvelopesApi = new EnvelopesApi();
             EnvelopeSummary envelopeSummary = null;
             String x = "Uploading Document Template:" + templateId;
@@ -238,8 +251,8 @@ namespace WindowsFormsDocusignDemo
                 if (loginAcct.IsDefault == "true")
                 {
                     accountId = loginAcct.AccountId;
-                    // The base URL is cut at "/v2" to keep only the host part. The new client is
-                    // only kept in a local variable and is not used after this point.
+                    // The base URL is cut at "/v2" to keep only the host part. The new client makes
+                    // itself Configuration.Default's client, which the envelope API then uses.
                     apiClient = new ApiClient(loginAcct.BaseUrl.Split(new string[] { "/v2" }, StringSplitOptions.RemoveEmptyEntries)[0]);
                     break;
                 }

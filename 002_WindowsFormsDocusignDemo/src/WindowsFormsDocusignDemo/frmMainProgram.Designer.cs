@@ -43,7 +43,6 @@ namespace WindowsFormsDocusignDemo
             this.btnexit.Text = "Exit";
             this.btnexit.UseVisualStyleBackColor = true;
             this.btnexit.Click += new System.EventHandler(this.btnexit_Click);
-            this.btnexit.Validated += new System.EventHandler(this.btnexit_Click);
             // 
             // panel
             // 
