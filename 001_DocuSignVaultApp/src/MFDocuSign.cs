@@ -159,8 +159,8 @@ namespace DocuSignVaultApp
                 // becomes its own recipient.
                 IEnumerable<string> split = carbonCopies.Split(new char[] { ',', ';', '\n', ' '}).Select(p => p.Trim()).Where(p => !string.IsNullOrEmpty(p));
                 List<CarbonCopy> copies = new List<CarbonCopy>();
-                // The 133 check guarantees at least one signer here. If the last signer has
-                // RecipientId "3", the copies get "4", "5" and so on, so their IDs never clash
+                // The signer check above guarantees at least one signer here. If the last signer
+                // has RecipientId "3", the copies get "4", "5" and so on, so their IDs never clash
                 // with a signer's. RecipientId must parse as an integer or Convert.ToInt32 throws.
                 int recipientId = Convert.ToInt32(envelopeDefinition.Recipients.Signers[envelopeDefinition.Recipients.Signers.Count - 1].RecipientId) + 1; //Carbon copies id are added after the last signer
                 foreach (var sp in split)
@@ -690,11 +690,11 @@ namespace DocuSignVaultApp
                 if (envelope.Status == StatusCreated)
                     return false;
 
-                if (!objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperties(objectVersionAndProperties.ObjVer).Exists((int)configuration.MF_PD_DocuSign_Status))
+                if (!objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperties(objectVersionAndProperties.ObjVer).Exists(configuration.MF_PD_DocuSign_Status))
                     // Error found
                     return true;
 
-                PropertyValue dSStatusProperty = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, (int)configuration.MF_PD_DocuSign_Status);
+                PropertyValue dSStatusProperty = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, configuration.MF_PD_DocuSign_Status);
 
                 if (dSStatusProperty == null || dSStatusProperty.Value.IsNULL() || dSStatusProperty.Value.DisplayValue == "")
                     // Not sure how we could get here but just in case...
@@ -702,7 +702,7 @@ namespace DocuSignVaultApp
                 if (dSStatusProperty.Value.DisplayValue == StatusCreated && SentStates(envelope.Status))
                     return true;
 
-                DateTime latestStatusChange = DateTime.Parse(objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, (int)configuration.MF_PD_DocuSign_LatestChange).TypedValue.Value.ToString());
+                DateTime latestStatusChange = DateTime.Parse(objectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(objectVersionAndProperties.ObjVer, configuration.MF_PD_DocuSign_LatestChange).TypedValue.Value.ToString());
 
                 foreach (var child in envelope.Recipients.Signers)
                 {
@@ -741,7 +741,7 @@ namespace DocuSignVaultApp
                     {
                         return true;
                     }
-                    PropertyValue dSStatusProperty = objectVersionAndProperties.Properties.GetProperty((int)configuration.MF_PD_DocuSign_Status);
+                    PropertyValue dSStatusProperty = objectVersionAndProperties.Properties.GetProperty(configuration.MF_PD_DocuSign_Status);
 
                     //Not sure how we could get here but just in case...
                     if (dSStatusProperty == null || dSStatusProperty.Value.IsNULL() || dSStatusProperty.Value.DisplayValue == "" || dSStatusProperty.Value.DisplayValue == StatusCreated)
