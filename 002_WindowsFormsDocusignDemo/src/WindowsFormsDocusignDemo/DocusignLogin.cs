@@ -58,7 +58,7 @@ namespace WindowsFormsDocusignDemo
 
             // This string is returned to mark a login failure, so the caller sees a non-empty
             // result even when the user name is empty.
-            string x1 = "Start login:" +username;
+            string loginMessage = "Start login:" +username;
             string apiAccountId = "";
             try
             {
@@ -70,7 +70,7 @@ namespace WindowsFormsDocusignDemo
                 txtMemo.AppendText("Failure while connecting to DocuSign" + Environment.NewLine);
                 txtMemo.Update();
                 text = text + "Failure while connecting to DocuSign" + Environment.NewLine;
-                return x1;
+                return loginMessage;
             }
 
             txtMemo.AppendText("connection to DocuSign Successful" + Environment.NewLine);
@@ -138,7 +138,7 @@ namespace WindowsFormsDocusignDemo
             envDef.TemplateId = templateId;
             //upload document
             byte[] fileBytes;
-            String x2 = "Reading Document Failed:" + filePath;
+            String readMessage = "Reading Document Failed:" + filePath;
             try
             {
                 fileBytes = File.ReadAllBytes(filePath);
@@ -146,10 +146,10 @@ namespace WindowsFormsDocusignDemo
             catch (Exception)
             {
                 txtMemo.SelectionColor = System.Drawing.Color.Red;
-                txtMemo.AppendText(x2 + Environment.NewLine);
+                txtMemo.AppendText(readMessage + Environment.NewLine);
                 txtMemo.Update();
-                text = text + x2 + Environment.NewLine;
-                return x2;
+                text = text + readMessage + Environment.NewLine;
+                return readMessage;
             }
             var doc1 = new DocuSign.eSign.Model.Document();
             string base64Doc = Convert.ToBase64String(fileBytes);
@@ -198,23 +198,23 @@ namespace WindowsFormsDocusignDemo
 
             // This API object takes Configuration.Default, which the last ApiClient made in loginApi
             // set: the account's base URL and the login header.
-            var EEnvelopesApi = new EnvelopesApi();
+            var envelopesApi = new EnvelopesApi();
             EnvelopeSummary envelopeSummary = null;
-            String x = "Uploading Document Template:" + templateId;
+            String uploadMessage = "Uploading Document Template:" + templateId;
             try
             {
-                envelopeSummary = EEnvelopesApi.CreateEnvelope(apiAccountId, envDef);
+                envelopeSummary = envelopesApi.CreateEnvelope(apiAccountId, envDef);
             }
             catch (Exception)
             {
                 txtMemo.SelectionColor = System.Drawing.Color.Red;
-                txtMemo.AppendText("Upload Failed " + x + " " + System.Environment.NewLine);
+                txtMemo.AppendText("Upload Failed " + uploadMessage + " " + System.Environment.NewLine);
                 txtMemo.Update();
                 txtMemo.SelectionColor = System.Drawing.Color.Red;
-                text = text + "Upload Failed " + x + " " + System.Environment.NewLine;
+                text = text + "Upload Failed " + uploadMessage + " " + System.Environment.NewLine;
                 // A non-empty return tells the caller the envelope was not created, so the caller
                 // writes the error files.
-                return x;
+                return uploadMessage;
             }
             txtMemo.AppendText("Upload Successful" + System.Environment.NewLine);
             txtMemo.Update();

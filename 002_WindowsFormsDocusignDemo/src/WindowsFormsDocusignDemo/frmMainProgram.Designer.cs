@@ -71,7 +71,7 @@ namespace WindowsFormsDocusignDemo
             this.Name = "frmMainProgram";
             this.Text = "DocuSign ";
             this.Load += new System.EventHandler(this.frmMainProgram_Load);
-            this.Shown += new System.EventHandler(this.frmMainProgram__Shown);
+            this.Shown += new System.EventHandler(this.frmMainProgram_Shown);
             this.panel.ResumeLayout(false);
             this.ResumeLayout(false);
 

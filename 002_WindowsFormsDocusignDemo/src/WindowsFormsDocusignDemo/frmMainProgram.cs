@@ -19,7 +19,7 @@ namespace WindowsFormsDocusignDemo
             btnexit.Visible = false;
         }
 
-        private void frmMainProgram__Shown(object sender, EventArgs e)
+        private void frmMainProgram_Shown(object sender, EventArgs e)
         {
             btnexit.Visible = false;
             // This runs on the UI thread inside Shown, so the form is visible but does not respond
@@ -55,7 +55,7 @@ namespace WindowsFormsDocusignDemo
             string AcknoledgmentKey="";
             // docusign.out goes straight into the temp folder and holds the same text as the
             // per-run log file, so it is overwritten on every run.
-            string pathTemp2 = Path.GetTempPath()  + "docusign.out";
+            string outFilePath = Path.GetTempPath()  + "docusign.out";
 
             string result = "";
             result=user.DocuSign(filepath, Receipent, Receipentmail, ref txtMemo, ref text, ref AcknoledgmentKey);
@@ -75,16 +75,16 @@ namespace WindowsFormsDocusignDemo
                 text = text + filetext + Environment.NewLine;
                 // A stamp such as 20240131094500 is precise to one second, so two runs in the same
                 // second overwrite each other's file.
-                String str = Convert.ToString(now.ToString("yyyyMMddHHmmss"));
+                String stamp = Convert.ToString(now.ToString("yyyyMMddHHmmss"));
                 //write log result
-                File.WriteAllText(Convert.ToString(logPath) + @"\DocusignlogResult_Success_" + str + ".txt", filetext);
+                File.WriteAllText(Convert.ToString(logPath) + @"\DocusignlogResult_Success_" + stamp + ".txt", filetext);
 
                 text = text + " Closing Application " + Environment.NewLine;
                 txtMemo.AppendText("Closing Application " + Environment.NewLine);
                 txtMemo.FindForm();
                 txtMemo.Update();
                 
-                File.WriteAllText(pathTemp2, filetext);
+                File.WriteAllText(outFilePath, filetext);
                 // The pause keeps the final progress line on screen for a moment before the
                 // application closes.
                 Thread.Sleep(1000);
@@ -102,7 +102,7 @@ namespace WindowsFormsDocusignDemo
 
                 DateTime now = DateTime.Now;
                 text = text + Environment.NewLine;
-                String str = Convert.ToString(now.ToString("yyyyMMddHHmmss"));
+                String stamp = Convert.ToString(now.ToString("yyyyMMddHHmmss"));
                 //write log result
                 string logPath = Inifile.GetValue("logpath", "DocuSignIni");
                 // check log directory exits
@@ -114,11 +114,11 @@ namespace WindowsFormsDocusignDemo
                 txtMemo.SelectionColor = Color.Red;
                 txtMemo.AppendText(text);
                 txtMemo.Update();
-                File.WriteAllText(Convert.ToString(logPath) + @"\DocusignlogResult_Error_" + str + ".txt", filetext);
+                File.WriteAllText(Convert.ToString(logPath) + @"\DocusignlogResult_Error_" + stamp + ".txt", filetext);
 
                 // On failure the form stays open, and the Exit button becomes visible once this
                 // method returns.
-                File.WriteAllText(pathTemp2, filetext);
+                File.WriteAllText(outFilePath, filetext);
 
             }
 
