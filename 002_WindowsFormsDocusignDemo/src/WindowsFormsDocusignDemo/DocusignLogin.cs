@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using DocuSign.eSign.Api;
 using DocuSign.eSign.Client;
 using DocuSign.eSign.Model;
@@ -21,7 +19,7 @@ namespace WindowsFormsDocusignDemo
         /// The settings file is always read from the user's temp folder; if it is missing, Ini
         /// loads nothing and every GetValue below returns an empty string.
         /// </summary>
-        Ini Inifile = new Ini(Convert.ToString(Path.GetTempPath() + @"\Docusign.ini"));
+        Ini Inifile = new Ini(Path.GetTempPath() + @"\Docusign.ini");
 
         /// <summary>
         /// Returns an empty string on success and a non-empty message on failure, which the caller
@@ -185,7 +183,7 @@ namespace WindowsFormsDocusignDemo
             notification.Expirations = expires;
             envDef.Notification = notification;
 
-            envDef.DeclinedDateTime = Convert.ToString(DeclinedDateTime);
+            envDef.DeclinedDateTime = DeclinedDateTime;
             envDef.EmailSubject = "These Document Sent From "+Sender_Name;
             envDef.SentDateTime = Convert.ToString(DateTime.Now);
             // A status of "sent" sends the envelope as soon as it is created, instead of saving it

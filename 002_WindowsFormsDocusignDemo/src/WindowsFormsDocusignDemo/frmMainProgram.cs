@@ -46,7 +46,7 @@ namespace WindowsFormsDocusignDemo
             txtMemo.Update();
             txtMemo.SelectionColor = Color.Green;
             text = text + "Reading Ini File" + Environment.NewLine;
-            Ini Inifile = new Ini(Convert.ToString(Path.GetTempPath() + @"\Docusign.ini"));
+            Ini Inifile = new Ini(Path.GetTempPath() + @"\Docusign.ini");
             Receipent = Inifile.GetValue("Receipent_Name", "DocuSignIni");
             Receipentmail = Inifile.GetValue("Receipent_Email", "DocuSignIni");
             filepath = Inifile.GetValue("FilePath", "DocuSignIni");
@@ -57,8 +57,7 @@ namespace WindowsFormsDocusignDemo
             // per-run log file, so it is overwritten on every run.
             string outFilePath = Path.GetTempPath()  + "docusign.out";
 
-            string result = "";
-            result=user.DocuSign(filepath, Receipent, Receipentmail, ref txtMemo, ref text, ref AcknoledgmentKey);
+            string result = user.DocuSign(filepath, Receipent, Receipentmail, ref txtMemo, ref text, ref AcknoledgmentKey);
             // Only an empty result counts as success; any text returned means a failure.
             if (result == "")
             {
@@ -75,9 +74,9 @@ namespace WindowsFormsDocusignDemo
                 text = text + filetext + Environment.NewLine;
                 // A stamp such as 20240131094500 is precise to one second, so two runs in the same
                 // second overwrite each other's file.
-                String stamp = Convert.ToString(now.ToString("yyyyMMddHHmmss"));
+                String stamp = now.ToString("yyyyMMddHHmmss");
                 //write log result
-                File.WriteAllText(Convert.ToString(logPath) + @"\DocusignlogResult_Success_" + stamp + ".txt", filetext);
+                File.WriteAllText(logPath + @"\DocusignlogResult_Success_" + stamp + ".txt", filetext);
 
                 text = text + " Closing Application " + Environment.NewLine;
                 txtMemo.AppendText("Closing Application " + Environment.NewLine);
@@ -102,7 +101,7 @@ namespace WindowsFormsDocusignDemo
 
                 DateTime now = DateTime.Now;
                 text = text + Environment.NewLine;
-                String stamp = Convert.ToString(now.ToString("yyyyMMddHHmmss"));
+                String stamp = now.ToString("yyyyMMddHHmmss");
                 //write log result
                 string logPath = Inifile.GetValue("logpath", "DocuSignIni");
                 // check log directory exits
@@ -114,7 +113,7 @@ namespace WindowsFormsDocusignDemo
                 txtMemo.SelectionColor = Color.Red;
                 txtMemo.AppendText(text);
                 txtMemo.Update();
-                File.WriteAllText(Convert.ToString(logPath) + @"\DocusignlogResult_Error_" + stamp + ".txt", filetext);
+                File.WriteAllText(logPath + @"\DocusignlogResult_Error_" + stamp + ".txt", filetext);
 
                 // On failure the form stays open, and the Exit button becomes visible once this
                 // method returns.
